@@ -1,0 +1,11 @@
+namespace ValtaFen.Windows;
+
+internal enum Listening
+{
+    Idle,
+    Starting,
+    Live,
+    Pausing,
+    Paused,
+    Stopping,
+}

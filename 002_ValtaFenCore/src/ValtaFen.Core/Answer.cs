@@ -1,0 +1,5 @@
+using System.Runtime.CompilerServices;
+
+namespace ValtaFen.Core;
+
+public enum AnswerKind { Paragraph, Heading, Bullet, Numbered, Code }

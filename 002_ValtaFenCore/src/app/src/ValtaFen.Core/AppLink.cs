@@ -1,0 +1,3 @@
+namespace ValtaFen.Core;
+
+public sealed record AppLink(string Path, IReadOnlyDictionary<string, string> Query);
