@@ -30,7 +30,7 @@ public sealed class Gateway(HttpClient http, Uri origin)
     }
 
     public async Task<T> Send<T>(string path, object? body,
-        string? token, CancellationToken ct, HttpMethod? verb = null)
+        string? token = null, CancellationToken ct = default, HttpMethod? verb = null)
     {
         using var request = Request(path, body, token, verb);
         using var response = await client.SendAsync(request, ct);
