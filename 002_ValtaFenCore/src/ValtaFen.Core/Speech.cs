@@ -141,7 +141,7 @@ public sealed class Speech
                     error == "language_required" ? new("Choose an interview language to continue.", "language_required") : new("Speech capture stopped."));
                 return;
             }
-            if (kind == "ready") ready.TrySetResult();
+            if (kind == "ready") { lock (writeGate) accepting = true; ready.TrySetResult(); }
             else if (kind == "paused") { SuspendInput(); paused.TrySetResult(); }
             else if (kind == "completed") completed.TrySetResult();
             receive(document.RootElement.Clone());

@@ -136,6 +136,39 @@ internal sealed partial class Dashboard
         if (page == "Keybinds") Render();
     }
 
+    private System.Windows.FrameworkElement Keybinds()
+    {
+        var panel = Ui.Column();
+        panel.Children.Add(ui.Heading("Keybinds", 28, true));
+        Explain(panel, "Global shortcuts work while ValtaFen runs. Choose Change, then press a letter, number, function key, or arrow. Add Shift to a move shortcut for a larger step.");
+        if (desktop.Overlay.ShortcutFailure is { } failure) Explain(panel, failure);
+        for (int item = 0; item < desktop.Overlay.Shortcuts.Count; item++)
+        {
+            int index = item;
+            var actions = Ui.Row();
+            var change = Button("Change", () => { }, "keyboard-01");
+            var idle = change.Content;
+            bool waiting = false;
+            change.Click += (_, _) => { waiting = true; change.Content = ui.T("Press a key…"); change.Focus(); };
+            change.LostKeyboardFocus += (_, _) => { waiting = false; change.Content = idle; };
+            change.PreviewKeyDown += (_, args) =>
+            {
+                var key = args.Key == System.Windows.Input.Key.System ? args.SystemKey : args.Key;
+                if (!waiting || key is >= System.Windows.Input.Key.LeftShift and <= System.Windows.Input.Key.RightAlt
+                    or System.Windows.Input.Key.LWin or System.Windows.Input.Key.RWin) return;
+                args.Handled = true;
+                if (key == System.Windows.Input.Key.Escape) { Render(); return; }
+                try { desktop.Overlay.SetShortcut(index, key); }
+                catch (Exception exception) { model.Report(exception); Render(); }
+            };
+            actions.Children.Add(change);
+            actions.Children.Add(Button("Reset", () => desktop.Overlay.ResetShortcut(index)));
+            panel.Children.Add(Setting("keyboard-01", desktop.Overlay.Shortcuts[index].Label, desktop.Overlay.ShortcutLabel(index), actions));
+        }
+        panel.Children.Add(Button("Reset all shortcuts", desktop.Overlay.ResetShortcuts));
+        return Surface(panel, 760);
+    }
+
     private System.Windows.FrameworkElement Practice()
     {
         var panel = Ui.Column();

@@ -253,7 +253,7 @@ internal sealed partial class Dashboard
         var reviewed = Ui.Languages.Where(item => item.Code is "en" or "ar" or "fr" or "es" or "de");
         var languages = initialCode == null
             ? reviewed.ToArray()
-            : reviewed.Prepend((initialCode, ui.T(special))).ToArray();
+            : reviewed.Prepend((Code: initialCode, Name: ui.T(special))).ToArray();
         var picker = new System.Windows.Controls.ComboBox
         {
             Width = 165,

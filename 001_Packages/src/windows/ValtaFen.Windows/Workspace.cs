@@ -386,7 +386,7 @@ sealed class Workspace
 
     public void ContextSeen() => ContextChanged = false;
 
-    public void AddImages(IEnumerable<ImageContext> value)
+    public void AddImages(params IEnumerable<ImageContext> value)
     {
         var items = value.ToArray();
         var turnBytes = attachments.Concat(items).Sum(i => (long)i.Png.Length);
@@ -1488,7 +1488,7 @@ sealed class Workspace
     {
         try
         {
-            await Accounts.Send<object>(scope, "/v1/assist/" + id, method: HttpMethod.Delete);
+            await Accounts.Send<object>(scope, "/v1/assist/" + id, verb: HttpMethod.Delete);
         }
         catch
         {
@@ -1578,7 +1578,7 @@ sealed class Workspace
         }
         if (record.ServerCreated)
         {
-            await Accounts.Send<object>(scope, $"/v1/sessions/{record.ID}", method: HttpMethod.Delete);
+            await Accounts.Send<object>(scope, $"/v1/sessions/{record.ID}", verb: HttpMethod.Delete);
         }
         local?.Delete(record.ID);
         if (conversation?.ID == record.ID)

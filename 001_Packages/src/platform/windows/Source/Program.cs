@@ -40,6 +40,39 @@ internal static class Program
         }
     }
 }
+internal sealed class Instance : IDisposable
+{
+    // One copy per user in this Windows session; only pipes of this user are trusted in either direction.
+    readonly string name = "ValtaFen-" + WindowsIdentity.GetCurrent().User!.Value + "-" + System.Diagnostics.Process.GetCurrentProcess().SessionId;
+    readonly Mutex mutex; readonly CancellationTokenSource stop = new();
+    const System.IO.Pipes.PipeOptions Options = System.IO.Pipes.PipeOptions.Asynchronous | System.IO.Pipes.PipeOptions.CurrentUserOnly;
+    public Instance() { mutex = new Mutex(true, @"Local\" + name, out var created); Primary = created; }
+    public bool Primary { get; }
+    public async Task Forward(string link)
+    {
+        using var pipe = new System.IO.Pipes.NamedPipeClientStream(".", name, System.IO.Pipes.PipeDirection.Out, Options);
+        await pipe.ConnectAsync(10_000);
+        using var writer = new StreamWriter(pipe);
+        await writer.WriteLineAsync(link);
+    }
+    public void Serve(Action<string> receive) => Task.Run(async () =>
+    {
+        while (!stop.IsCancellationRequested)
+        {
+            using var pipe = new System.IO.Pipes.NamedPipeServerStream(name, System.IO.Pipes.PipeDirection.In, 1,
+                System.IO.Pipes.PipeTransmissionMode.Byte, Options);
+            await pipe.WaitForConnectionAsync(stop.Token);
+            try { if (await new StreamReader(pipe).ReadLineAsync(stop.Token) is { } link) receive(link); }
+            catch (IOException) { }
+        }
+    });
+    public void Dispose()
+    {
+        stop.Cancel();
+        if (Primary) mutex.ReleaseMutex();
+        mutex.Dispose();
+    }
+}
 internal sealed class Storage : IProtectedStore
 {
     const int MaxFile = 32_000_000; string directory;

@@ -184,7 +184,7 @@ internal sealed class Desktop
         { UseShellExecute = true });
     }
 
-    public async Task BeginLogin(string? provider, string? email)
+    public async Task BeginLogin(string? provider = null, string? email = null)
     {
         if (model.Accounts.LoginPending) model.Accounts.CancelLogin();
         Uri uri = await model.Accounts.Begin(provider, email);
@@ -533,7 +533,7 @@ internal sealed class Desktop
     private async Task PauseForLock()
     {
         preview?.Close();
-        if (model.Phase is Listening.Starting or Listening.Live or Listening.Pausing or Listening.Resuming)
+        if (model.Phase is Listening.Starting or Listening.Live or Listening.Pausing)
         {
             await model.Pause();
             model.Say("Paused for sleep or screen lock. Resume when ready.");

@@ -125,6 +125,7 @@ sealed class Overlay : Window
         Topmost = true;
         ShowInTaskbar = false;
         WindowStyle = WindowStyle.None;
+        AllowsTransparency = true;
         ResizeMode = ResizeMode.CanResizeWithGrip;
         WindowChrome.SetWindowChrome(this, new WindowChrome {
             CaptionHeight = 0,
@@ -145,9 +146,9 @@ sealed class Overlay : Window
         DockPanel.SetDock(toolbar, Dock.Bottom);
         root.Children.Add(toolbar);
         app = ui.Button("Settings", () => desktop.OpenPage("General"), "settings-01",
-            padded: true);
+            iconOnly: true);
         language = ui.Button("App language", () => desktop.OpenPage("General"),
-            "translate-01", padded: true); language.Margin = new(12, 0, 1, 0);
+            "translate-01", iconOnly: true); language.Margin = new(12, 0, 1, 0);
         toolbar.Children.Add(language);
         toolbar.Children.Add(app);
         history = ui.Button("History", () =>
@@ -168,19 +169,19 @@ sealed class Overlay : Window
         history.Margin = new(8, 0, 12, 0);
         DockPanel.SetDock(history, Dock.Right);
         toolbar.Children.Add(history);
-        update = ui.TaskButton("Update", desktop.InstallUpdate, null, tinted: true);
+        update = ui.TaskButton("Update", desktop.InstallUpdate, null, primary: true);
         DockPanel.SetDock(update, Dock.Right);
         toolbar.Children.Add(update);
         RefreshUpdate();
         tools.HorizontalAlignment = HorizontalAlignment.Center;
         toolbar.Children.Add(tools);
-        tools.Children.Add(ui.Button("Upload images", Import, "upload-01", padded: true));
+        tools.Children.Add(ui.Button("Upload images", Import, "upload-01", iconOnly: true));
         tools.Children.Add(ui.TaskButton("Attach screenshot", desktop.Screenshot,
-               "camera-01", padded: true));
+               "camera-01", iconOnly: true));
         eye = ui.Button("Exclude from screen sharing", () =>
-            desktop.ApplyPrivacy(!model.PrivacyRequested), "eye", padded: true);
+            desktop.ApplyPrivacy(!model.PrivacyRequested), "eye", iconOnly: true);
         tools.Children.Add(eye);
-        modes = ui.Button("Modes", ShowModes, "grid-01", padded: true);
+        modes = ui.Button("Modes", ShowModes, "grid-01", iconOnly: true);
         tools.Children.Add(modes);
         tools.Children.Add(new Border {
             Width = 1,
@@ -189,16 +190,16 @@ sealed class Overlay : Window
             Background = new SolidColorBrush(Color.FromArgb(31, 255, 255, 255))
         });
         listen = ui.TaskButton("Start listening", ToggleListening, "recording-01",
-            padded: true);
+            iconOnly: true);
         tools.Children.Add(listen);
         transcriptToggle = ui.Button("Transcript", () =>
         { showTranscript = !showTranscript; Refresh(); }, "message-chat-circle",
-            padded: true);
+            iconOnly: true);
         transcriptToggle.Visibility = Visibility.Collapsed;
-        pause = ui.TaskButton("Pause", ToggleListening, "pause", padded: true);
+        pause = ui.TaskButton("Pause", ToggleListening, "pause", iconOnly: true);
         tools.Children.Add(pause);
         stop = ui.TaskButton("End session", StopAndReview, "stop-circle",
-            padded: true);
+            iconOnly: true);
         stop.Content = new Grid {
             Width = 28,
             Height = 28,
@@ -235,7 +236,7 @@ sealed class Overlay : Window
         {
             if (model.Answering) { model.CancelAnswer(); return; }
             try { await Submit(); } catch (Exception error) { model.Report(error); }
-        }, "corner-down-left", padded: true);
+        }, "corner-down-left", iconOnly: true);
         send.Margin = new(6, 0, 16, 0);
         send.Width = send.Height = 34;
         send.Background = new SolidColorBrush(Color.FromArgb(26, 255, 255, 255));
@@ -303,7 +304,7 @@ sealed class Overlay : Window
         statusLine.Children.Add(statusRow);
         DockPanel.SetDock(statusLine, Dock.Bottom); root.Children.Add(statusLine);
         upgrade = ui.Button("Upgrade to continue", () => desktop.OpenPage("Billing"),
-            tinted: true);
+            primary: true);
         DockPanel.SetDock(upgrade, Dock.Bottom); root.Children.Add(upgrade);
         attachmentsBar = new DockPanel {
             Background = Ui.Color("Panel"),
@@ -314,7 +315,7 @@ sealed class Overlay : Window
         attachmentCount = ui.Text("", 12, true, true); attachmentCount.Margin = new(8, 0, 13, 0);
         DockPanel.SetDock(attachmentCount, Dock.Right);
         attachmentsBar.Children.Add(attachmentCount);
-        var add = ui.Button("Add images", Import, "plus", padded: true);
+        var add = ui.Button("Add images", Import, "plus", iconOnly: true);
         DockPanel.SetDock(add, Dock.Right); attachmentsBar.Children.Add(add);
         images.Margin = new(10, 5, 4, 3);
         attachmentsBar.Children.Add(new ScrollViewer {
@@ -330,13 +331,13 @@ sealed class Overlay : Window
         responseActions.Children.Add(ui.Button("New chat", () => Safely(model.NewChat),
             "plus"));
         answerLatest = ui.TaskButton("Answer latest question", model.AnswerLatest,
-            "corner-down-left", padded: true);
+            "corner-down-left", iconOnly: true);
         tools.Children.Add(answerLatest);
         response.Children.Add(responseActions);
         continuationBar = Ui.Row();
         continuationBar.Children.Add(ui.Text("Answer paused", 12, true, true));
         var continueAnswer = ui.TaskButton("Continue answer", async () =>
-        { collapseAnswer = false; await model.ContinueAnswer(); }, tinted: true);
+        { collapseAnswer = false; await model.ContinueAnswer(); }, primary: true);
         continueAnswer.Margin = new(12, 0, 0, 0);
         continuationBar.Children.Add(continueAnswer);
         response.Children.Add(continuationBar);
@@ -351,8 +352,8 @@ sealed class Overlay : Window
             ToolTip = ui.T("Computer audio level") };
         AutomationProperties.SetName(micLevel, ui.T("Microphone level"));
         AutomationProperties.SetName(outputLevel, ui.T("Computer audio level"));
-        response.Children.Add(micLevel);
-        response.Children.Add(outputLevel);
+        DockPanel.SetDock(micLevel, Dock.Bottom); DockPanel.SetDock(outputLevel, Dock.Bottom);
+        root.Children.Add(outputLevel); root.Children.Add(micLevel);
         responseScroll = Ui.Scroll(response);
         responseScroll.ScrollChanged += (_, args) =>
         {
@@ -645,7 +646,7 @@ sealed class Overlay : Window
                 var image = model.Images[index];
                 var cell = new Grid { Width = 92, Height = 64, Margin = new(0, 0, 8, 0) };
                 var picture = ui.Button("Preview image " + (index + 1), () =>
-                    desktop.Preview(image, null), padded: false);
+                    desktop.Preview(image, null), iconOnly: false);
                 picture.Content = new Image {
                     Source = Documents.Preview(image, 120), Stretch = System.Windows.Media.Stretch.UniformToFill,
                     Width = 84, Height = 58
@@ -653,7 +654,7 @@ sealed class Overlay : Window
                 picture.Padding = Ui.Gap(0);
                 cell.Children.Add(picture);
                 var remove = ui.Button("Remove image", () =>
-                    model.RemoveImage(image.ContextID), "trash-01", padded: true);
+                    model.RemoveImage(image.ContextID), "trash-01", iconOnly: true);
                 remove.HorizontalAlignment = HorizontalAlignment.Right;
                 remove.VerticalAlignment = VerticalAlignment.Top;
                 remove.Padding = Ui.Gap(2);
@@ -755,7 +756,7 @@ sealed class Overlay : Window
                 foreach (var image in model.ImagesFor(turn))
                 {
                     var preview = ui.Button("Preview image", () =>
-                        desktop.Preview(image, model.ImagesFor(turn)), padded: false);
+                        desktop.Preview(image, model.ImagesFor(turn)), iconOnly: false);
                     preview.Content = new Image {
                         Width = 90, Height = 62, Source = Documents.Preview(image, 120),
                         Stretch = System.Windows.Media.Stretch.UniformToFill
@@ -890,7 +891,7 @@ sealed class Overlay : Window
             Height = 58 };
         DockPanel.SetDock(header, Dock.Top); panel.Children.Add(header);
         var back = ui.Button("Back", () =>
-            { if (visibleRecord == null) CloseHistory(); else { visibleRecord = null; BuildHistory(); } }, "arrow-left", padded: true);
+            { if (visibleRecord == null) CloseHistory(); else { visibleRecord = null; BuildHistory(); } }, "arrow-left", iconOnly: true);
         back.Margin = Ui.Gap(9); header.Children.Add(back);
         var history = Ui.Wrap();
         history.Margin = new(12, 8, 12, 3);
@@ -937,7 +938,7 @@ sealed class Overlay : Window
                 model.Open(record);
                 CloseHistory();
                 if (record.ServerCreated) await model.StartOrResume(true);
-            }, "play", tinted: true));
+            }, "play", primary: true));
             panel.Children.Add(Ui.Scroll(detail));
         }
         else
