@@ -395,7 +395,7 @@ public static partial class StandIn
     }
 
     private static string Challenge(string verifier) => Token().IsMatch(verifier)
-        ? Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_')
+        ? System.Buffers.Text.Base64Url.EncodeToString(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)))
         : "";
 
     private static string Html(string text) => WebUtility.HtmlEncode(text);

@@ -52,7 +52,7 @@ static class ApplicationCapture
     public static System.Windows.Rect[] ProtectedWindows() =>
         TopWindows()
             .Where(window => Shown(window) && GetWindowDisplayAffinity(window, out var affinity) && affinity != 0)
-            .Select(window => GetWindowRect(window, out var bounds)
+            .Select(window => Native.GetWindowRect(window, out var bounds)
                 ? new System.Windows.Rect(bounds.Left, bounds.Top, bounds.Right - bounds.Left, bounds.Bottom - bounds.Top)
                 : System.Windows.Rect.Empty)
             .Where(bounds => !bounds.IsEmpty)
@@ -80,12 +80,6 @@ static class ApplicationCapture
     private const int Cloaked = 14;
     private static readonly Guid ItemInterface = new("79C3F95B-31F7-4EC2-A464-632EF5D30760");
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct Bounds
-    {
-        public int Left, Top, Right, Bottom;
-    }
-
     [ComImport]
     [Guid("3628E81B-3CAC-4C60-B7F4-23CE0E0C3356")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
@@ -106,6 +100,5 @@ static class ApplicationCapture
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowTextLength(nint window);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowText(nint window, StringBuilder text, int max);
     [DllImport("user32.dll")] private static extern bool GetWindowDisplayAffinity(nint window, out uint affinity);
-    [DllImport("user32.dll")] private static extern bool GetWindowRect(nint window, out Bounds bounds);
     [DllImport("dwmapi.dll")] private static extern int DwmGetWindowAttribute(nint window, int attribute, out int value, int size);
 }
