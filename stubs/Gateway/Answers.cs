@@ -60,7 +60,7 @@ public static partial class Answers
         }
         if (images.Length > 0)
         {
-            text.AppendLine($"- Images: {string.Join(", ", images.Select(image => Size(image.Str("png"))))}");
+            text.AppendLine($"- Images: {images.Length}");
         }
         text.AppendLine($"- Output language: {(context.Str("outputLanguage") is { Length: > 0 } language ? Flat(language, 20) : "not set")}");
         text.AppendLine().Append("_The gateway stand-in reaches no AI model: this reply only lists what the request carried._");
@@ -99,20 +99,4 @@ public static partial class Answers
     }
 
     private static string Flat(string text, int max) => Wire.Bound(Regex.Replace(text, @"\s+", " ").Trim(), max);
-
-    private static string Size(string png)
-    {
-        try
-        {
-            var head = Convert.FromBase64String(png[..Math.Min(png.Length, 32)]);
-            if (head.Length >= 24 && head[1] == 'P' && head[2] == 'N' && head[3] == 'G')
-            {
-                return $"{System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(16))}×{System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(head.AsSpan(20))} PNG";
-            }
-        }
-        catch (FormatException)
-        {
-        }
-        return "unreadable image";
-    }
 }

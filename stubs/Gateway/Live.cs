@@ -13,10 +13,6 @@ public static class Live
 
     public static async Task Serve(HttpContext context, Memory memory)
     {
-        if (!context.WebSockets.IsWebSocketRequest)
-        {
-            throw new Refusal(400, "websocket_required", "Open this address as a WebSocket.");
-        }
         using var socket = await context.WebSockets.AcceptWebSocketAsync();
         var ct = context.RequestAborted;
         try
@@ -33,14 +29,15 @@ public static class Live
             }
             var voices = start.List("tracks").Select(track => track.ValueKind == JsonValueKind.String ? track.GetString() : null)
                 .Where(track => track is "microphone" or "system").Distinct().ToDictionary(track => track!, track => new Voice(track!));
-            if (ticket is null || voices.Count == 0)
+            if (ticket is null)
             {
-                await Send(socket, new { type = "fatal", error = ticket is null ? "invalid_ticket" : "invalid_tracks" }, ct);
+                await Send(socket, new { type = "fatal", error = "invalid_ticket" }, ct);
                 await socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, "refused", ct);
                 return;
             }
             await Send(socket, new { type = "ready" }, ct);
             var paused = false;
+            double? origin = null;
             while (socket.State == WebSocketState.Open)
             {
                 var message = await Receive(socket, ct);
@@ -60,7 +57,9 @@ public static class Live
                         {
                             ticket.User.Seconds += pcm.Length / 2.0 / Rate / voices.Count;
                         }
-                        foreach (var segment in voice.Add(pcm, message.Number("seq")))
+                        var time = message.Item("timestampSec") is { ValueKind: JsonValueKind.Number } at ? at.GetDouble() : 0;
+                        origin ??= time;
+                        foreach (var segment in voice.Add(pcm, message.Number("seq"), time - origin.Value))
                         {
                             await Send(socket, segment, ct);
                         }
@@ -75,7 +74,7 @@ public static class Live
                         {
                             each.Restart();
                         }
-                        paused = false;
+                        (paused, origin) = (false, null);
                         await Send(socket, new { type = "ready" }, ct);
                         break;
                     case "stop":
@@ -109,7 +108,7 @@ public static class Live
         while (true)
         {
             var received = await socket.ReceiveAsync(buffer, ct);
-            if (received.MessageType == WebSocketMessageType.Close || message.Length + received.Count > 4_000_000)
+            if (received.MessageType == WebSocketMessageType.Close)
             {
                 throw new EndOfStreamException();
             }
@@ -133,8 +132,10 @@ public static class Live
         private int revision;
         private Guid id;
 
-        public List<object> Add(byte[] data, long seq)
+        // Each packet starts at its time on the stream's clock, so that audio the client left out still counts.
+        public List<object> Add(byte[] data, long seq, double time)
         {
+            samples = Math.Max(samples, (long)(time * Rate));
             byte[] bytes = [.. rest, .. data];
             var whole = bytes.Length / (Frame * 2) * Frame * 2;
             rest = bytes[whole..];

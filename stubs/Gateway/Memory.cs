@@ -20,7 +20,6 @@ public sealed class User(string email, string provider)
     public double Seconds { get; set; }
     public int Assists { get; set; }
     public int Finished { get; set; }
-    public string? Referral { get; set; }
     public bool Deleted { get; set; }
 }
 

@@ -47,10 +47,6 @@ public static partial class StandIn
                 body.Str("provider") == "google" ? "google" : "email", email.Contains('@') ? email : null);
             lock (memory.Gate)
             {
-                foreach (var old in memory.Logins.Values.Where(item => item.Expires <= DateTimeOffset.UtcNow).ToArray())
-                {
-                    memory.Logins.Remove(old.ID);
-                }
                 memory.Logins[login.ID] = login;
             }
             var origin = $"{context.Request.Scheme}://{context.Request.Host}";
@@ -173,15 +169,10 @@ public static partial class StandIn
 
         app.MapPost("/v1/creator-referral", async (HttpContext context) =>
         {
-            var user = memory.Caller(context).User;
-            var code = (await Field.Body(context.Request)).Str("code");
-            if (!Links.IsReferral(code))
+            memory.Caller(context);
+            if (!Links.IsReferral((await Field.Body(context.Request)).Str("code")))
             {
                 throw new Refusal(400, "invalid_referral", "Enter a valid creator code.");
-            }
-            lock (memory.Gate)
-            {
-                user.Referral = code;
             }
             return Results.Json(none);
         });
@@ -201,10 +192,6 @@ public static partial class StandIn
             Field.Check(id != Guid.Empty, "A session needs an id.");
             lock (memory.Gate)
             {
-                if (memory.Meetings.TryGetValue(id, out var meeting) && meeting.Owner != user)
-                {
-                    throw new Refusal(409, "session_conflict", "This session belongs to another account.");
-                }
                 memory.Meetings.TryAdd(id, new(user));
             }
             return Results.Json(none);
@@ -333,10 +320,7 @@ public static partial class StandIn
             {
                 throw new Refusal(402, "quota_exhausted", "Your answer allowance has been used.");
             }
-            if (!memory.Answers.TryAdd(id, (user, cancel)))
-            {
-                throw new Refusal(409, "duplicate_request", "This request is already being answered.");
-            }
+            memory.Answers[id] = (user, cancel);
         }
         try
         {

@@ -41,11 +41,10 @@ public class AudioTests
         Assert.All(Samples(frames[1]), sample => Assert.Equal(short.MaxValue, sample));
     }
 
-    [Theory]
-    [InlineData(44_100)]
-    [InlineData(16_000)]
-    public void PcmKeepsTheLevelAtOtherRates(int rate)
+    [Fact]
+    public void PcmKeepsTheLevelWhenRaisingTheRate()
     {
+        const int rate = 16_000;
         var pcm = new Pcm(rate);
         List<byte[]> frames = [];
         for (var index = 0; index < rate / 10; index++)

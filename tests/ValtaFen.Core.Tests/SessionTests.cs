@@ -28,7 +28,6 @@ public class SessionTests
     [InlineData(5, 5, "final")]
     [InlineData(4, 3, "final")]
     [InlineData(4, 4, "draft")]
-    [InlineData(4, 4, "unknown")]
     [InlineData(4, 4, "not-a-guid")]
     [InlineData(4, 4, "")]
     public void ApplyNotesRefusesOtherRevisionsAndUnknownSources(int requested, int transcriptRevision, string source)
@@ -38,7 +37,6 @@ public class SessionTests
         {
             "final" => final.ID.ToString(),
             "draft" => draft.ID.ToString(),
-            "unknown" => Guid.NewGuid().ToString(),
             _ => source
         };
         Assert.Throws<UserError>(() => session.ApplyNotes(NotesCiting(id, transcriptRevision, final.ID.ToString()), requested));

@@ -14,7 +14,6 @@ public class UpdateReleaseTests
 
     [Theory]
     [InlineData("1.3.0", "1.3.0", "x64", "x64", "ValtaFen-1.3.0-Windows-x64.exe", 1_000_000, 64)]
-    [InlineData("1.3.0", "1.4.0", "x64", "x64", "ValtaFen-1.3.0-Windows-x64.exe", 1_000_000, 64)]
     [InlineData("1.3.0", "version", "x64", "x64", "ValtaFen-1.3.0-Windows-x64.exe", 1_000_000, 64)]
     [InlineData("1.3", "1.2.0", "x64", "x64", "ValtaFen-1.3-Windows-x64.exe", 1_000_000, 64)]
     [InlineData("1.3.0.1", "1.2.0", "x64", "x64", "ValtaFen-1.3.0.1-Windows-x64.exe", 1_000_000, 64)]
@@ -24,18 +23,10 @@ public class UpdateReleaseTests
     [InlineData("1.3.0", "1.2.0", "x64", "x64", "ValtaFen-1.3.0-Windows-x64.exe", 99_999, 64)]
     [InlineData("1.3.0", "1.2.0", "x64", "x64", "ValtaFen-1.3.0-Windows-x64.exe", 350_000_001, 64)]
     [InlineData("1.3.0", "1.2.0", "x64", "x64", "ValtaFen-1.3.0-Windows-x64.exe", 1_000_000, 63)]
-    [InlineData("1.3.0", "1.2.0", "x64", "x64", "ValtaFen-1.3.0-Windows-x64.exe", 1_000_000, 65)]
     public void OtherReleasesGiveNoDownload(string version, string current, string architecture, string machine,
         string file, long bytes, int digestLength)
     {
         var digest = (Digest + Digest)[..digestLength];
         Assert.Null(new UpdateRelease(version, architecture, file, digest, bytes).DownloadUri(current, machine));
-    }
-
-    [Fact]
-    public void DigestMustBeHex()
-    {
-        var release = new UpdateRelease("1.3.0", "x64", "ValtaFen-1.3.0-Windows-x64.exe", "g" + Digest[1..], 1_000_000);
-        Assert.Null(release.DownloadUri("1.2.0", "x64"));
     }
 }

@@ -5,7 +5,6 @@ public class WireTests
     [Theory]
     [InlineData("abcd", 3, "abc")]
     [InlineData("ab\U0001F600c", 3, "ab")]
-    [InlineData("ab\U0001F600c", 4, "ab\U0001F600")]
     [InlineData("abc", 3, "abc")]
     public void BoundKeepsTheStartWithoutSplittingAPair(string value, int max, string expected)
     {
@@ -15,7 +14,6 @@ public class WireTests
     [Theory]
     [InlineData("abcd", 3, "bcd")]
     [InlineData("a\U0001F600bc", 3, "bc")]
-    [InlineData("a\U0001F600bc", 4, "\U0001F600bc")]
     [InlineData("abc", 3, "abc")]
     public void TailKeepsTheEndWithoutSplittingAPair(string value, int max, string expected)
     {

@@ -115,7 +115,7 @@ internal sealed class Storage : IProtectedStore
         }
         finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(clear); File.Delete(temporary); }
     }
-    public void Delete(string name) => File.Delete(FileFor(name));
+    public void Delete(string name) { if (Directory.Exists(directory)) File.Delete(FileFor(name)); }
     public void Save(Session session) => Write("session-" + session.ID.ToString(), session);
     public void Delete(Guid id) => Delete("session-" + id.ToString());
     public Session? Load(Guid id) => Read<Session>("session-" + id.ToString());

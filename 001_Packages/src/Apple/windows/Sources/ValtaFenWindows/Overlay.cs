@@ -611,6 +611,8 @@ sealed class Overlay : Window
         var taskbar = model.Options.ShowTaskbar && !model.PrivacyRequested;
         if (ShowInTaskbar != taskbar) ShowInTaskbar = taskbar;
         Opacity = Math.Clamp(model.Options.Opacity, 0.5, 1);
+        var shorter = model.Options.Compact ? 12 : 0;
+        toolbar.MinHeight = 54 - shorter; MinHeight = 108 - shorter;
         placeholder.Text = ui.T(model.Phase == Listening.Live
             ? "Press Enter to answer the latest question" : "Ask about your interview…");
         AutomationProperties.SetName(prompt, ui.T("Question"));
@@ -693,7 +695,7 @@ sealed class Overlay : Window
         // A status, image, or answer must enlarge the island up to its cap.
         // Collapsing returns to the same visible band; never leave dead 900pt.
         var desiredHeight = ReferenceEquals(Content, root) && !showResponsePane
-            ? 112 + (statusLine.Visibility == Visibility.Visible ? 26 : 0) +
+            ? 112 - shorter + (statusLine.Visibility == Visibility.Visible ? 26 : 0) +
               (imageIDs.Length == 0 ? 0 : 82) + (model.NeedsUpgrade ? 40 : 0)
             : userHeight;
         if (Math.Abs(Height - desiredHeight) > 1) Height = desiredHeight;
