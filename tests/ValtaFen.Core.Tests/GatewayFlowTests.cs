@@ -120,18 +120,19 @@ public sealed class GatewayFlowTests(GatewayFixture fixture) : IClassFixture<Gat
     }
 
     // As Workspace starts listening: a session, a ticket, then Speech on the gateway's live address.
-    private async Task<(Speech Speech, Channel<JsonElement> Events)> Listen(string email, string[] tracks)
+    private async Task<(Speech Speech, Channel<JsonElement> Events, List<UserError> Failures)> Listen(string email, string[] tracks)
     {
         var joined = await SignIn(email);
         var session = Guid.NewGuid();
         await joined.Accounts.Send<object>(joined.Scope, "/v1/sessions", new { id = session });
         var ticket = await joined.Accounts.Send<JsonElement>(joined.Scope, "/v1/live/ticket", new { sessionID = session });
         var events = Channel.CreateUnbounded<JsonElement>();
+        var failures = new List<UserError>();
         var speech = new Speech(joined.Scope.Token);
         await speech.Start(joined.Gateway.LiveUri, Wire.Text(ticket, "ticket"), session, tracks, "en",
-            item => events.Writer.TryWrite(item), _ => { }, CancellationToken.None);
+            item => events.Writer.TryWrite(item), failures.Add, CancellationToken.None);
         await Next(events, "ready");
-        return (speech, events);
+        return (speech, events, failures);
     }
 
     private static async Task<Segment> Final(Channel<JsonElement> events, string track) =>
@@ -142,7 +143,7 @@ public sealed class GatewayFlowTests(GatewayFixture fixture) : IClassFixture<Gat
     [Fact]
     public async Task SpeechGivesPartialThenFinalSegmentsAndTakesAudioAgainAfterResume()
     {
-        var (speech, events) = await Listen("speech@example.com", ["microphone"]);
+        var (speech, events, failures) = await Listen("speech@example.com", ["microphone"]);
         for (var frame = 0; frame < 20; frame++)
         {
             speech.Add("microphone", Frame(frame, frame < 10 ? 0.3 : 0));
@@ -160,6 +161,7 @@ public sealed class GatewayFlowTests(GatewayFixture fixture) : IClassFixture<Gat
         {
             speech.Add("microphone", Frame(frame, 0.3));
         }
+        Assert.Empty(failures);
         await speech.Stop();
         Assert.NotEqual(segment.ID, (await Final(events, "microphone")).ID);
         await Next(events, "completed");
@@ -171,7 +173,7 @@ public sealed class GatewayFlowTests(GatewayFixture fixture) : IClassFixture<Gat
     [Fact]
     public async Task AReplyAfterAHeardQuestionComesBackAfterIt()
     {
-        var (speech, events) = await Listen("timing@example.com", ["system", "microphone"]);
+        var (speech, events, _) = await Listen("timing@example.com", ["system", "microphone"]);
         var gate = new MicrophoneGate();
         async Task Play(int from, int to, Func<int, bool> question, Func<int, bool> reply)
         {
