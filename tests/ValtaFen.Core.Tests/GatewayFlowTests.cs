@@ -23,11 +23,20 @@ public sealed class GatewayFixture : IAsyncLifetime
     public HttpClient Http { get; } = Gateway.CreateClient();
     public Uri Origin { get; private set; } = null!;
     public System.Collections.Concurrent.ConcurrentQueue<string> Paths { get; } = new();
+    private CancellationTokenSource drop = new();
+
+    // Cuts every open connection, as a network drop does.
+    public void Drop() => Interlocked.Exchange(ref drop, new()).Cancel();
 
     public async Task InitializeAsync()
     {
         app = ValtaFen.StandIn.StandIn.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"]);
-        app.Use((context, next) => { Paths.Enqueue(context.Request.Path); return next(context); });
+        app.Use(async (context, next) =>
+        {
+            Paths.Enqueue(context.Request.Path);
+            using var dropped = drop.Token.Register(context.Abort);
+            await next(context);
+        });
         await app.StartAsync();
         Origin = new(app.Urls.Single() + "/");
     }
@@ -165,6 +174,20 @@ public sealed class GatewayFlowTests(GatewayFixture fixture) : IClassFixture<Gat
         await speech.Stop();
         Assert.NotEqual(segment.ID, (await Final(events, "microphone")).ID);
         await Next(events, "completed");
+        Assert.False(speech.IsOpen);
+    }
+
+    // A network drop while listening: Speech must report it and close, so that Workspace recovers.
+    [Fact]
+    public async Task SpeechReportsADroppedConnection()
+    {
+        var (speech, _, failures) = await Listen("drop@example.com", ["microphone"]);
+        fixture.Drop();
+        for (var wait = 0; wait < 100 && failures.Count == 0; wait++)
+        {
+            await Task.Delay(100);
+        }
+        Assert.Equal("speech_disconnected", Assert.Single(failures).Code);
         Assert.False(speech.IsOpen);
     }
 

@@ -114,37 +114,46 @@ public sealed class Speech
     {
         var buffer = new byte[65536];
         using var message = new MemoryStream();
-        while (!stop.IsCancellationRequested)
+        try
         {
-            message.SetLength(0);
-            while (true)
+            while (!stop.IsCancellationRequested)
             {
-                var received = await socket.ReceiveAsync(buffer, stop.Token);
-                if (received.MessageType == WebSocketMessageType.Close)
+                message.SetLength(0);
+                while (true)
+                {
+                    var received = await socket.ReceiveAsync(buffer, stop.Token);
+                    if (received.MessageType == WebSocketMessageType.Close)
+                    {
+                        Disconnect(fail, new("Speech recognition disconnected.", "speech_disconnected")); return;
+                    }
+                    if (message.Length + received.Count > 1048576) throw new UserError("Speech event was too large.");
+                    message.Write(buffer, 0, received.Count);
+                    if (received.EndOfMessage) break;
+                }
+                if (message.Length == 0)
                 {
                     Disconnect(fail, new("Speech recognition disconnected.", "speech_disconnected")); return;
                 }
-                if (message.Length + received.Count > 1048576) throw new UserError("Speech event was too large.");
-                message.Write(buffer, 0, received.Count);
-                if (received.EndOfMessage) break;
+                using var document = JsonDocument.Parse(message.GetBuffer().AsSpan(0, checked((int)message.Length)).ToArray());
+                var kind = document.RootElement.Text("type");
+                if (kind == "fatal")
+                {
+                    var error = document.RootElement.Text("error");
+                    fail(error == "refresh_token_required" ? new("Please sign in again.", "refresh_token_required") :
+                        error == "language_required" ? new("Choose an interview language to continue.", "language_required") : new("Speech capture stopped."));
+                    return;
+                }
+                if (kind == "ready") { lock (writeGate) accepting = true; ready.TrySetResult(); }
+                else if (kind == "paused") { SuspendInput(); paused.TrySetResult(); }
+                else if (kind == "completed") completed.TrySetResult();
+                receive(document.RootElement.Clone());
             }
-            if (message.Length == 0)
-            {
-                Disconnect(fail, new("Speech recognition disconnected.", "speech_disconnected")); return;
-            }
-            using var document = JsonDocument.Parse(message.GetBuffer().AsSpan(0, checked((int)message.Length)).ToArray());
-            var kind = document.RootElement.Text("type");
-            if (kind == "fatal")
-            {
-                var error = document.RootElement.Text("error");
-                fail(error == "refresh_token_required" ? new("Please sign in again.", "refresh_token_required") :
-                    error == "language_required" ? new("Choose an interview language to continue.", "language_required") : new("Speech capture stopped."));
-                return;
-            }
-            if (kind == "ready") { lock (writeGate) accepting = true; ready.TrySetResult(); }
-            else if (kind == "paused") { SuspendInput(); paused.TrySetResult(); }
-            else if (kind == "completed") completed.TrySetResult();
-            receive(document.RootElement.Clone());
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception error) when (error is WebSocketException or ObjectDisposedException or JsonException or UserError)
+        {
+            Disconnect(fail, error as UserError ?? new("Speech recognition disconnected.", "speech_disconnected"));
+            Abort();
         }
     }
     private void Disconnect(Action<UserError> fail, UserError reason)
