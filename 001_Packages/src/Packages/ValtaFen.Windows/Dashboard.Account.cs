@@ -349,7 +349,7 @@ internal sealed partial class Dashboard
                     }, "recording-01", true));
                     tourShortcut = key =>
                     {
-                        if (key == 3) { demoListening = true; Render(); }
+                        if (key == 3) { demoListening = true; demoPaused = false; demoStopped = false; Render(); }
                     };
                 }
                 if (step == 6)

@@ -21,6 +21,10 @@ internal sealed partial class Dashboard
         var add = (System.Windows.FrameworkElement)list.Children[^1];
         add.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
         add.Margin = Ui.Below(10);
+        var value = model.Modes
+            .FirstOrDefault(item => item.ID == selectedMode?.ID) ??
+            model.Modes.FirstOrDefault(item => item.ID == model.Options.ActiveMode) ?? model.Modes[0];
+        selectedMode = value;
         foreach (var item in model.Modes)
         {
             var mode = item;
@@ -41,10 +45,6 @@ internal sealed partial class Dashboard
             list.Children.Add(button);
         }
         grid.Children.Add(Ui.Scroll(list));
-        var value = model.Modes
-            .FirstOrDefault(item => item.ID == selectedMode?.ID) ??
-            model.Modes.FirstOrDefault(item => item.ID == model.Options.ActiveMode) ?? model.Modes[0];
-        selectedMode = value;
         var panel = Ui.Column();
         panel.Children.Add(ui.Heading(value.Name, 28, true));
         var preset = model.Presets.FirstOrDefault(item => item.ID == value.ID);

@@ -777,8 +777,7 @@ sealed class Overlay : Window
             throw new UserError("That key is already assigned.");
         var original = hotkeys[index];
         hotkeys[index] = original with { Key = key };
-        Register();
-        if (failure is { } message)
+        if (Register(index) is { } message)
         {
             hotkeys[index] = original;
             Register();
@@ -800,10 +799,12 @@ sealed class Overlay : Window
         ShortcutChanged?.Invoke();
     }
 
-    void Register()
+    // Returns the failure of the shortcut at index changed, if that one could not be registered.
+    string? Register(int changed = -1)
     {
-        if (window == IntPtr.Zero) return;
+        if (window == IntPtr.Zero) return null;
         failure = null;
+        string? own = null;
         for (int id = 1; id <= 14; id++) Native.UnregisterHotKey(window, id);
         for (int index = 0; index < hotkeys.Count; index++)
         {
@@ -814,7 +815,9 @@ sealed class Overlay : Window
                     index == 0 ? 0x4006u : 0x4003u, key) &&
                 (index < 6 || Native.RegisterHotKey(window, index + 5, 0x4007u, key));
             if (!registered) failure = "Windows could not register " + hotkeys[index].Label + ". Choose another key.";
+            if (!registered && index == changed) own = failure;
         }
+        return own;
     }
 
     IntPtr Message(IntPtr hwnd, int message, IntPtr wparam, IntPtr lparam, ref bool handled)
