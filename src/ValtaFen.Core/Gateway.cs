@@ -162,9 +162,3 @@ public sealed class Gateway(HttpClient http, Uri origin)
     }
 
 }
-
-internal static class StringExtensions
-{
-    public static bool ContainsAny(this string value, char[] characters)
-        => value.IndexOfAny(characters) >= 0;
-}

@@ -17,8 +17,8 @@ public static partial class Links
     private static partial Regex ReferralCode();
 
     public static string RandomToken() => Base64Url(RandomNumberGenerator.GetBytes(32));
-    public static string Challenge(string password) =>
-        Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(password)));
+    public static string Challenge(string verifier) =>
+        Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
     private static string Base64Url(byte[] bytes) =>
         Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
@@ -46,7 +46,7 @@ public static partial class Links
             if (part.Length != 2 || !parameters.TryAdd(part[0], Uri.UnescapeDataString(part[1].Replace('+', ' '))))
                 return null;
         }
-        var link = path switch
+        return path switch
         {
             "/auth/callback" when parameters.Count == 2
                 && parameters.TryGetValue("code", out var c) && parameters.TryGetValue("state", out var s)
@@ -57,7 +57,6 @@ public static partial class Links
                 => new AppLink(path, parameters),
             _ => null
         };
-        return link;
     }
 
     public static string? CallbackCode(AppLink link, string state, DateTimeOffset expires, DateTimeOffset now) =>

@@ -15,7 +15,6 @@ public sealed class Speech
     private readonly System.Diagnostics.Stopwatch elapsed = System.Diagnostics.Stopwatch.StartNew();
     private readonly SemaphoreSlim sendGate = new(1);
     private readonly object writeGate = new();
-    private readonly CancellationToken accountCancellation;
     private Task? writer;
     private volatile bool stopping;
     private bool ended;
@@ -25,7 +24,6 @@ public sealed class Speech
     public bool IsOpen => socket.State == WebSocketState.Open && !stop.IsCancellationRequested;
     public Speech(CancellationToken account)
     {
-        accountCancellation = account;
         stop = CancellationTokenSource.CreateLinkedTokenSource(account);
     }
     public async Task Start(Uri uri, string ticket, Guid id, string[] tracks, string language, Action<JsonElement> receive, Action<UserError> fail, CancellationToken startup)
