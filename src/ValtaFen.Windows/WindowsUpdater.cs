@@ -24,7 +24,7 @@ sealed class WindowsUpdater(HttpClient http)
         {
             using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             using var response = await http.GetAsync(new Uri(Links.Website,
-                "/updates/windows/releases.json"), HttpCompletionOption.ResponseHeadersRead, deadline.Token);
+                UpdateRelease.Feed), HttpCompletionOption.ResponseHeadersRead, deadline.Token);
             if (response.StatusCode == HttpStatusCode.NotFound) { Release = null; return; }
             response.EnsureSuccessStatusCode();
             await response.Content.LoadIntoBufferAsync(32 * 1024, deadline.Token);
@@ -111,9 +111,9 @@ sealed class WindowsUpdater(HttpClient http)
                 if (provider == 0) return null;
                 var signer = WTHelperGetProvSignerFromChain(provider, 0, false, 0);
                 if (signer == 0) return null;
-                var chain = WTHelperGetProvCertFromChain(signer, 0);
-                if (chain == 0) return null;
-                var certificatePointer = Marshal.PtrToStructure<ProviderCertificate>(chain).Context;
+                var providerCertificate = WTHelperGetProvCertFromChain(signer, 0);
+                if (providerCertificate == 0) return null;
+                var certificatePointer = Marshal.PtrToStructure<ProviderCertificate>(providerCertificate).Context;
                 if (certificatePointer == 0) return null;
                 var certificate = Marshal.PtrToStructure<CertificateContext>(certificatePointer);
                 if (certificate.Encoded == 0 || certificate.Length is < 1 or > 1_000_000) return null;

@@ -760,7 +760,7 @@ sealed class Workspace
                 await FinishAtLimit();
                 return;
             }
-            var retry = !Final(error.Code);
+            var retry = !Terminal(error.Code);
             while (retry && Phase == Listening.Paused)
             {
                 recoveryAttempts++;
@@ -789,7 +789,7 @@ sealed class Workspace
                 catch (Exception reconnect) when (reconnect is UserError
                     or HttpRequestException or WebSocketException or OperationCanceledException)
                 {
-                    if (reconnect is UserError terminal && Final(terminal.Code))
+                    if (reconnect is UserError terminal && Terminal(terminal.Code))
                     {
                         if (terminal.Code == "session_limit")
                         {
@@ -826,7 +826,7 @@ sealed class Workspace
         }
     }
 
-    private static bool Final(string code) => code is
+    private static bool Terminal(string code) => code is
         "session_limit"
         or "quota_reached"
         or "session_revoked"
@@ -925,7 +925,7 @@ sealed class Workspace
             }
             return;
         }
-        if (Wire.Text(item, "type") != "transcript"
+        if (type != "transcript"
             || !item.TryGetProperty("segment", out var raw))
         {
             return;
@@ -1088,10 +1088,10 @@ sealed class Workspace
         review = wait;
         try
         {
-            while (schedule.Count < 10)
+            while (schedule.Count < AutomaticSchedule.MaximumChecks)
             {
                 var calculated = Math.Max(
-                    lastActivity + 1.8,
+                    lastActivity + AutomaticSchedule.QuietSeconds,
                     schedule.Earliest);
                 if (calculated - lastActivity > 20
                     || Clock - lastActivity > 20)
@@ -1158,7 +1158,7 @@ sealed class Workspace
             {
                 if (Clock >= earliest && partial.Count == 0
                     && (lastSpeech <= lastFinal || Clock - lastSpeech >= 3)
-                    && Wire.Candidate(session.FinalWithin(900_000), true) is not null)
+                    && Wire.Candidate(session.FinalWithin(AutomaticSchedule.RequestedContextMS), true) is not null)
                 {
                     if (answeredSession == session.ID && session.Revision == answeredRevision)
                     {
@@ -1243,10 +1243,9 @@ sealed class Workspace
         var useReview = requestedReview || automatic ||
             (action == "answer" && prompt.Length == 0 && submittedImages.Length == 0
                 && session.ServerCreated);
-        var seconds = automatic ? 180
-            : useReview ? 900
-            : 300;
-        var segments = session.FinalWithin(seconds * 1_000L);
+        var segments = session.FinalWithin(automatic ? AutomaticSchedule.AutomaticContextMS
+            : useReview ? AutomaticSchedule.RequestedContextMS
+            : 300_000);
         var candidate = useReview
             ? Wire.Candidate(segments, !automatic)
             : null;
@@ -1284,10 +1283,10 @@ sealed class Workspace
         answering = request;
         automaticRequest = automatic;
         var expectedRevision = session.Revision;
-        var system = segments.Any(segment => segment.Track == "system"
+        var hasSystem = segments.Any(segment => segment.Track == "system"
             && !string.IsNullOrWhiteSpace(segment.Text));
         var spokenSources = segments
-            .Where(segment => !system || segment.Track == "system")
+            .Where(segment => !hasSystem || segment.Track == "system")
             .Select(segment => segment.ID).ToHashSet();
         var requestID = Guid.NewGuid();
         this.requestID = requestID;
