@@ -70,9 +70,9 @@ internal sealed partial class Dashboard
             panel.Children.Add(addAccount);
         }
         var footer = Ui.Column();
-        var overlay = GuideCopy("Stay present in the conversation.\nLet ValtaFen help with the next words.", 12);
-        overlay.Foreground = White(0.42);
-        footer.Children.Add(overlay);
+        var tagline = GuideCopy("Stay present in the conversation.\nLet ValtaFen help with the next words.", 12);
+        tagline.Foreground = White(0.42);
+        footer.Children.Add(tagline);
         var chips = Ui.Row();
         chips.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
         chips.Margin = Ui.Below(6);
@@ -104,29 +104,29 @@ internal sealed partial class Dashboard
             footer.Children.Add(connection);
             footer.Children.Add(fields);
         }
-        var instructions = Ui.Column();
+        var stage = Ui.Column();
         var callAnswer = new System.Windows.Controls.Border
         {
             Padding = new(18), Visibility = System.Windows.Visibility.Collapsed,
             Background = new System.Windows.Media.LinearGradientBrush(Brush(0x191E21).Color, Brush(0x342D2B).Color, 35)
         };
-        var report = ui.Text("ValtaFen is your real-time AI assistant. It brings your screen and conversation into context, listens when you choose, and helps you find the right words — so you can stay focused without breaking your flow.", 15, false, true);
-        report.Foreground = White(0.79);
-        report.LineHeight = 24;
-        callAnswer.Child = report;
+        var answerText = ui.Text("ValtaFen is your real-time AI assistant. It brings your screen and conversation into context, listens when you choose, and helps you find the right words — so you can stay focused without breaking your flow.", 15, false, true);
+        answerText.Foreground = White(0.79);
+        answerText.LineHeight = 24;
+        callAnswer.Child = answerText;
         var demoComposer = DemoComposer("Ask anything about your screen", () =>
         {
             callAnswer.Visibility = callAnswer.Visibility == System.Windows.Visibility.Collapsed
                 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         }, answer: callAnswer);
         demoComposer.Margin = new(14, 0, 14, 16);
-        instructions.Children.Add(demoComposer);
-        instructions.Children.Add(CallScene());
+        stage.Children.Add(demoComposer);
+        stage.Children.Add(CallScene());
         var scene = GuideTitle("Your real-time AI assistant,\nalways ready to help", 25);
         scene.Foreground = White(0.75);
         scene.Margin = new(0, 26, 0, 10);
-        instructions.Children.Add(scene);
-        instructions.Children.Add(Caption("Interactive preview · Example call · No recording"));
+        stage.Children.Add(scene);
+        stage.Children.Add(Caption("Interactive preview · Example call · No recording"));
         if (System.Windows.SystemParameters.ClientAreaAnimation)
         {
             var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
@@ -136,11 +136,11 @@ internal sealed partial class Dashboard
                 callAnswer.Visibility = open ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
                 timer.Interval = TimeSpan.FromSeconds(open ? 6 : 3);
             };
-            instructions.Loaded += (_, _) => timer.Start();
-            instructions.Unloaded += (_, _) => timer.Stop();
+            stage.Loaded += (_, _) => timer.Start();
+            stage.Unloaded += (_, _) => timer.Stop();
         }
         else callAnswer.Visibility = System.Windows.Visibility.Visible;
-        return GuideSplit(panel, instructions, 0, footer);
+        return GuideSplit(panel, stage, 0, footer);
     }
 
     private System.Windows.FrameworkElement AudioSetup()
@@ -166,15 +166,15 @@ internal sealed partial class Dashboard
             }
         };
         panel.Children.Add(consent);
-        var step = Ui.Column();
+        var stage = Ui.Column();
         var graphic = Ui.ImageResource("permission-padlock.png", 140);
         graphic.Margin = Ui.Below(24);
-        step.Children.Add(graphic);
+        stage.Children.Add(graphic);
         var heading = GuideTitle("A quick sound check", 26);
-        step.Children.Add(heading);
-        step.Children.Add(GuideCopy("Listening starts only when you choose."));
+        stage.Children.Add(heading);
+        stage.Children.Add(GuideCopy("Listening starts only when you choose."));
         var status = GuideCopy("", 13);
-        step.Children.Add(status);
+        stage.Children.Add(status);
         var next = GuideAction("Continue", () =>
         {
             model.SetOptions(model.Options with { AudioConsent = true });
@@ -217,7 +217,7 @@ internal sealed partial class Dashboard
         next.Margin = new(0, 22, 0, 0);
         panel.Children.Add(next);
         panel.Children.Add(GuideNavigation(1, "Explore the guide first", () => SetLesson(2)));
-        return GuideSplit(panel, step, 1);
+        return GuideSplit(panel, stage, 1);
     }
 
     private System.Windows.FrameworkElement Tutorial()
@@ -542,14 +542,14 @@ internal sealed partial class Dashboard
         composer.Children.Add(prompt);
         if (answer != null) composer.Children.Add(answer);
         var tools = new System.Windows.Controls.DockPanel { Background = Brush(0x13171A), MinHeight = 49, LastChildFill = false };
-        var ai = Ui.Mark(22); ai.Margin = new(17, 0, 12, 0);
-        tools.Children.Add(ai);
+        var mark = Ui.Mark(22); mark.Margin = new(17, 0, 12, 0);
+        tools.Children.Add(mark);
         if (controls == null)
             foreach (var (icon, size) in new[] { ("image-01", 18), ("eye", 18), ("grid-01", 18) })
             {
-                var button = Ui.Icon(icon, size, White(0.68));
-                button.Margin = new(7, 0, 7, 0);
-                tools.Children.Add(button);
+                var glyph = Ui.Icon(icon, size, White(0.68));
+                glyph.Margin = new(7, 0, 7, 0);
+                tools.Children.Add(glyph);
             }
         else
         {
@@ -572,13 +572,12 @@ internal sealed partial class Dashboard
         System.Windows.Controls.DockPanel.SetDock(history, System.Windows.Controls.Dock.Right);
         tools.Children.Add(history);
         composer.Children.Add(tools);
-        var border = new System.Windows.Controls.Border
+        return new System.Windows.Controls.Border
         {
             Child = Rounded(composer, 20), CornerRadius = new(21), BorderBrush = White(0.11),
             BorderThickness = new(1.2), Margin = Ui.Below(14),
             Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 30, ShadowDepth = 8, Direction = 270, Opacity = .35 }
         };
-        return border;
     }
 
     private System.Windows.FrameworkElement GuideSplit(System.Windows.Controls.StackPanel instructions,
@@ -589,9 +588,9 @@ internal sealed partial class Dashboard
         grid.ColumnDefinitions.Add(new() { Width = new(60, System.Windows.GridUnitType.Star) });
         var left = new System.Windows.Controls.DockPanel { Background = new System.Windows.Media.RadialGradientBrush(Brush(0x0D1011).Color, Brush(0x060809).Color) { RadiusX = .8, RadiusY = .7 } };
         var header = new System.Windows.Controls.DockPanel { Margin = new(30, 4, 30, 22), LastChildFill = false };
-        var header_languages = Ui.Row();
-        ChooseLanguage(header_languages, true);
-        header.Children.Add(header_languages);
+        var languageRow = Ui.Row();
+        ChooseLanguage(languageRow, true);
+        header.Children.Add(languageRow);
         if (number > 0)
         {
             var progress = new System.Windows.Controls.TextBlock { Text = $"{number + 1:00} / 11", FontSize = 10, FontFamily = new("Cascadia Mono, Consolas"), Foreground = White(0.35), VerticalAlignment = System.Windows.VerticalAlignment.Center, FlowDirection = System.Windows.FlowDirection.LeftToRight };

@@ -279,8 +279,7 @@ internal sealed partial class Dashboard
             foreach (var item in record.Turns)
             {
                 detail.Children.Add(ui.Text(item.Role == "user" ? "Question" : "Answer", 13, true, true));
-                var text = new System.Windows.Controls.TextBox { Text = item.Text, IsReadOnly = true, Margin = Ui.Below(12), MinHeight = 0 };
-                detail.Children.Add(text);
+                detail.Children.Add(new System.Windows.Controls.TextBox { Text = item.Text, IsReadOnly = true, Margin = Ui.Below(12), MinHeight = 0 });
             }
         }
         else
@@ -382,7 +381,7 @@ internal sealed partial class Dashboard
                     _ => "This payment needs review. Paid access is paused; contact support."
                 });
             if (status.CancelAtPeriodEnd && status.PeriodEnd is { } endsAt && endsAt > 0 && endsAt < 4_000_000_000_000)
-                Explain(panel, "Access ends " + DateTimeOffset.FromUnixTimeMilliseconds(status.PeriodEnd.Value).ToLocalTime().ToString("d") + ".");
+                Explain(panel, "Access ends " + DateTimeOffset.FromUnixTimeMilliseconds(endsAt).ToLocalTime().ToString("d") + ".");
             if (status.TestMode == true && status.Enabled) Explain(panel, "Payment testing · No real charges");
             if (status.HasSubscription && !status.CanChangePlan)
                 Explain(panel, "Use Manage subscription to review payment or scheduled changes before choosing another plan.");

@@ -200,14 +200,14 @@ internal sealed partial class Dashboard
             if (retain.SelectedIndex >= 0) ApplyOption(() => model.SetOptions(model.Options with { Retention = periods[retain.SelectedIndex] }));
         };
         assistant.Children.Add(Setting("book-open-01", "History retention", "How long to keep interviews on this device.", retain));
-        var aroundTheScreen = Ui.Wrap();
-        aroundTheScreen.Margin = new(63, 2, 0, 0);
-        aroundTheScreen.Children.Add(Button("Reset overlay position", desktop.Overlay.ResetPosition));
-        aroundTheScreen.Children.Add(Button("Delete local interview history", () =>
+        var assistantActions = Ui.Wrap();
+        assistantActions.Margin = new(63, 2, 0, 0);
+        assistantActions.Children.Add(Button("Reset overlay position", desktop.Overlay.ResetPosition));
+        assistantActions.Children.Add(Button("Delete local interview history", () =>
         {
             if (Confirm("Delete saved interviews from this Windows device?")) model.DeleteLocalData();
         }, "trash-01"));
-        assistant.Children.Add(aroundTheScreen);
+        assistant.Children.Add(assistantActions);
         var account = Section("Account and app", "");
         var accountActions = Ui.Wrap();
         accountActions.Children.Add(Button("Reset onboarding", ReplayGuide));
@@ -247,13 +247,13 @@ internal sealed partial class Dashboard
         return grid;
     }
 
-    private System.Windows.FrameworkElement LanguageSetting(string label, string? initialCode, string special, string current,
+    private System.Windows.FrameworkElement LanguageSetting(string label, string? specialCode, string special, string current,
         Action<string> select, bool enabled = true)
     {
         var reviewed = Ui.Languages.Where(item => item.Code is "en" or "ar" or "fr" or "es" or "de");
-        var languages = initialCode == null
+        var languages = specialCode == null
             ? reviewed.ToArray()
-            : reviewed.Prepend((Code: initialCode, Name: ui.T(special))).ToArray();
+            : reviewed.Prepend((Code: specialCode, Name: ui.T(special))).ToArray();
         var picker = new System.Windows.Controls.ComboBox
         {
             Width = 165,

@@ -137,7 +137,7 @@ internal sealed partial class Dashboard : System.Windows.Window
             navigation.Children.Add(ui.Button("Practice", () => Navigate("Practice"), "graduation-hat-02"));
             navigation.Children.Add(ui.Button("Settings", () => Navigate("General"), "settings-01"));
         }
-        ((System.Windows.Controls.Border)root.Children[0]).Visibility = navigation.Children.Count == 0
+        root.Children[0].Visibility = navigation.Children.Count == 0
             ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
         try
         {

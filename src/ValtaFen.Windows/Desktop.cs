@@ -18,8 +18,8 @@ internal sealed class Desktop
     private readonly Workspace model;
     private readonly Dashboard dashboard;
     private readonly System.Windows.Forms.NotifyIcon tray;
-    private readonly System.Windows.Forms.ToolStripMenuItem listening;
-    private readonly System.Windows.Forms.ToolStripMenuItem stopping;
+    private readonly System.Windows.Forms.ToolStripMenuItem listenItem;
+    private readonly System.Windows.Forms.ToolStripMenuItem endItem;
     private readonly System.Windows.Threading.Dispatcher dispatcher;
     private Window? preview;
     private bool capturing;
@@ -51,8 +51,8 @@ internal sealed class Desktop
 
         var menu = new System.Windows.Forms.ContextMenuStrip();
         menu.Items.Add("Show ValtaFen", null, (_, _) => Overlay.Open(true));
-        listening = (System.Windows.Forms.ToolStripMenuItem)menu.Items.Add("Start listening", null, (_, _) => Run(Overlay.ToggleListening));
-        stopping = (System.Windows.Forms.ToolStripMenuItem)menu.Items.Add("End session", null, (_, _) => Run(model.Stop));
+        listenItem = (System.Windows.Forms.ToolStripMenuItem)menu.Items.Add("Start listening", null, (_, _) => Run(Overlay.ToggleListening));
+        endItem = (System.Windows.Forms.ToolStripMenuItem)menu.Items.Add("End session", null, (_, _) => Run(model.Stop));
         menu.Items.Add("History", null, (_, _) => OpenPage("History"));
         menu.Items.Add("Settings", null, (_, _) => OpenPage("General"));
         menu.Items.Add("Reset overlay position", null, (_, _) => Overlay.ResetPosition());
@@ -92,9 +92,9 @@ internal sealed class Desktop
     {
         tray.Text = model.Phase == Listening.Starting || model.Phase == Listening.Live ? "ValtaFen · Listening" :
             model.Phase == Listening.Paused ? "ValtaFen · Paused" : "ValtaFen";
-        listening.Text = model.Phase == Listening.Live ? "Pause listening" : model.Phase == Listening.Paused ? "Resume listening" : "Start listening";
-        listening.Enabled = !model.Working;
-        stopping.Enabled = model.Phase == Listening.Live || model.Phase == Listening.Paused;
+        listenItem.Text = model.Phase == Listening.Live ? "Pause listening" : model.Phase == Listening.Paused ? "Resume listening" : "Start listening";
+        listenItem.Enabled = !model.Working;
+        endItem.Enabled = model.Phase == Listening.Live || model.Phase == Listening.Paused;
     }
 
     private async void Run(Func<Task> function)

@@ -417,11 +417,9 @@ sealed class Overlay : Window
         Refresh();
     }
 
-    string renderedText() => model.AnswerText;
-
     async void CopyAnswer()
     {
-        var text = renderedText();
+        var text = model.AnswerText;
         if (text.Length == 0) return;
         try {
             Clipboard.SetText(AnswerDocument.CopyText(text));
@@ -668,7 +666,7 @@ sealed class Overlay : Window
         images.Visibility = attachmentsBar.Visibility = imageIDs.Length == 0
             ? Visibility.Collapsed : Visibility.Visible;
         attachmentCount.Text = $"{imageIDs.Length}/20";
-        var answer = renderedText();
+        var answer = model.AnswerText;
         if (answer != lastAnswer) { copied = false; lastAnswer = answer; }
         RefreshTurns(); priorTurns.Visibility = collapseAnswer
             ? Visibility.Collapsed : Visibility.Visible; rendered.Set(answer, model.Answering);
@@ -898,10 +896,10 @@ sealed class Overlay : Window
         var back = ui.Button("Back", () =>
             { if (visibleRecord == null) CloseHistory(); else { visibleRecord = null; BuildHistory(); } }, "arrow-left", iconOnly: true);
         back.Margin = Ui.Gap(9); header.Children.Add(back);
-        var history = Ui.Wrap();
-        history.Margin = new(12, 8, 12, 3);
-        DockPanel.SetDock(history, Dock.Bottom); panel.Children.Add(history);
-        history.Children.Add(ui.Button("Open interview library", () => desktop.OpenPage("History"), "book-open-01"));
+        var actions = Ui.Wrap();
+        actions.Margin = new(12, 8, 12, 3);
+        DockPanel.SetDock(actions, Dock.Bottom); panel.Children.Add(actions);
+        actions.Children.Add(ui.Button("Open interview library", () => desktop.OpenPage("History"), "book-open-01"));
         var record = visibleRecord;
         if (record != null)
         {
@@ -929,16 +927,16 @@ sealed class Overlay : Window
                 {
                     detail.Children.Add(ui.Text(notes.Summary, 14, false, false));
                     foreach (var item in notes.Points.Concat(notes.Actions)) detail.Children.Add(ui.Text("• " + item.Text, 13, false, false));
-                    history.Children.Add(ui.Button("Copy Summary", () => Clipboard.SetText(notes.Summary)));
+                    actions.Children.Add(ui.Button("Copy Summary", () => Clipboard.SetText(notes.Summary)));
                 }
                 else detail.Children.Add(ui.Text("No summary yet. Resume the session or add your notes below.", 14, true, true));
                 var note = ui.Field(detail, "Session notes", record.UserNotes, 20000, 120);
-                history.Children.Add(ui.Button("Save notes", () =>
+                actions.Children.Add(ui.Button("Save notes", () =>
                     Safely(() => { model.SaveUserNotes(record, note.Text); BuildHistory(); })));
             }
-            history.Children.Add(ui.Button(visibleTranscript ? "Show Summary" : "Show Transcript",
+            actions.Children.Add(ui.Button(visibleTranscript ? "Show Summary" : "Show Transcript",
                 () => { visibleTranscript = !visibleTranscript; BuildHistory(); }));
-            history.Children.Add(ui.TaskButton("Resume session", async () =>
+            actions.Children.Add(ui.TaskButton("Resume session", async () =>
             {
                 model.Open(record);
                 CloseHistory();

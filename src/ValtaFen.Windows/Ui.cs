@@ -276,9 +276,9 @@ internal static class WindowCapture
     }
     private static global::Windows.Graphics.DirectX.Direct3D11.IDirect3DDevice CreateDevice()
     {
-        const int dxgiSdkVersion = 7, hardware = 1, warp = 5, deviceBGRA = 32;
-        var hr = D3D11CreateDevice(0, hardware, 0, deviceBGRA, 0, 0, dxgiSdkVersion, out var device, 0, 0);
-        if (hr < 0) hr = D3D11CreateDevice(0, warp, 0, deviceBGRA, 0, 0, dxgiSdkVersion, out device, 0, 0);
+        const int d3d11SdkVersion = 7, hardware = 1, warp = 5, deviceBGRA = 32;
+        var hr = D3D11CreateDevice(0, hardware, 0, deviceBGRA, 0, 0, d3d11SdkVersion, out var device, 0, 0);
+        if (hr < 0) hr = D3D11CreateDevice(0, warp, 0, deviceBGRA, 0, 0, d3d11SdkVersion, out device, 0, 0);
         Marshal.ThrowExceptionForHR(hr);
         nint dxgi = 0, inspectable = 0;
         try
